@@ -51,7 +51,8 @@ namespace Quavilor.SecondScreen.Input
             Log.Write("(+)");
 
             // Handles of the shared system cursors, used as keys to name the handle reported by
-            // GetCursorInfo; Dictionary.Add throws if Start runs twice on one instance.
+            // GetCursorInfo; cleared first, so that Start can run again after Stop.
+            cursors.Clear();
             cursors.Add(LoadCursor(IntPtr.Zero, 32512), MouseCursorType.Arrow);
             cursors.Add(LoadCursor(IntPtr.Zero, 32513), MouseCursorType.IBeam);
             cursors.Add(LoadCursor(IntPtr.Zero, 32514), MouseCursorType.Wait);
