@@ -32,8 +32,9 @@ namespace Quavilor.SecondScreen.Input
             GetLastInputInfo(ref lastInputInfo);
 
             // Both tick counts are milliseconds since boot, so their difference is the idle time;
-            // e.g. TickCount 90000 and dwTime 85000 give a time 5 seconds before now.
-            return DateTime.Now.AddMilliseconds(-1 * (Environment.TickCount - lastInputInfo.dwTime));
+            // e.g. TickCount 90000 and dwTime 85000 give a time 5 seconds before now. It is taken
+            // unsigned, so it stays right once TickCount turns negative after about 24.9 days.
+            return DateTime.Now.AddMilliseconds(-1 * ((uint)Environment.TickCount - lastInputInfo.dwTime));
         }
     }
 }

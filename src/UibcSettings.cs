@@ -175,9 +175,12 @@ namespace Quavilor.SecondScreen.Input
                     Int32 bufferSize = 1;
                     Marshal.WriteByte(buffer, uibcValue);
 
-                    // Writes one byte with type 0xFFFF0011; the return code is ignored, so a
-                    // failed write is silent.
-                    RegSetKeyValue(baseKey.Handle, subKey, String.Empty, 0xFFFF0011, buffer, bufferSize);
+                    // Writes one byte with type 0xFFFF0011; a failed write is logged with its code.
+                    Int32 result = RegSetKeyValue(baseKey.Handle, subKey, String.Empty, 0xFFFF0011, buffer, bufferSize);
+                    if (result != 0)
+                    {
+                        Log.Write("RegSetKeyValue = " + result);
+                    }
                     Marshal.FreeHGlobal(buffer);
                 }
             }
