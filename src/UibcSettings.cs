@@ -52,11 +52,9 @@ namespace Quavilor.SecondScreen.Input
         {
             Log.Write("(+)");
 
-            string uibcSettingsKey = string.Empty;
-
             // The device id's '#' separators become registry path separators, then "#Miracast" and
             // the property key are appended. A null SID yields a path starting with a backslash.
-            uibcSettingsKey = (GetRegistryValue(RegistryHive.LocalMachine, LogonUIKey, SelectedUserSidValueName) as string) + @"\System\CurrentControlSet\Enum\" + @"SWD\" + DeviceId.Replace("#", "\\") + @"#Miracast\Properties\{9906dc3f-964a-42f0-be3b-3b7f00b846ad}" + @"\0002";
+            string uibcSettingsKey = (GetRegistryValue(RegistryHive.LocalMachine, LogonUIKey, SelectedUserSidValueName) as string) + @"\System\CurrentControlSet\Enum\" + @"SWD\" + DeviceId.Replace("#", "\\") + @"#Miracast\Properties\{9906dc3f-964a-42f0-be3b-3b7f00b846ad}" + @"\0002";
             Log.Write("uibcSettingsKey = " + Log.MaskString(uibcSettingsKey));
 
             return uibcSettingsKey;
