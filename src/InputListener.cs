@@ -19,7 +19,7 @@ namespace Quavilor.SecondScreen.Input
             // Polls once a second, so activity is reported up to a second late and several inputs
             // within one period give one event.
             allInputTimer = ThreadPoolTimer.CreatePeriodicTimer(
-                (handler) =>
+                (timer) =>
                 {
                     uint newInputTickCount = allInput.GetLastInputTickCount();
                     // Fires only when the last-input tick moves; the first tick after Start always
